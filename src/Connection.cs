@@ -44,6 +44,7 @@ namespace ALLADOR.ObdazoIntegration.Libraries {
             string connectionString;
             connectionString = ConnectionString(logPath);
 
+            client?.Dispose();
             client = new Microsoft.Xrm.Tooling.Connector.CrmServiceClient(connectionString);
             // If the first attempt fails, the second attempt drops IntegratedSecurity only when
             // the config set it to true. Otherwise it retries with the same connection string.
@@ -52,15 +53,16 @@ namespace ALLADOR.ObdazoIntegration.Libraries {
                 TraceCrmError(logPath);
                 //Erster Connection-Versuch fehlgeschlagen. Den zweiten Versuch ohne IntegratedSecurity starten.
                 connectionString = ConnectionString(logPath, false);
+                client?.Dispose();
                 client = new Microsoft.Xrm.Tooling.Connector.CrmServiceClient(connectionString);
             }
             if (client == null || !client.IsReady) {
                 // Zweiter Connection-Versuch ohne IntegratedSecurity fehlgeschlagen.
                 Trace("Second Connection attempt failed.", "Connection (sensible information removed): " + ConnectionConstants.RemoveSensibleData(connectionString), logPath);
                 TraceCrmError(logPath);
-                // This rethrows the exception from the second attempt. The first attempt's error
-                // is only in the log.
-                throw client.LastCrmException;
+                // This rethrows the exception from the second attempt, or one with its error text
+                // where it recorded none. The first attempt's error is only in the log.
+                throw client.LastCrmException ?? new Exception(client.LastCrmError);
             }
             return client;
         }
@@ -209,6 +211,7 @@ namespace ALLADOR.ObdazoIntegration.Libraries {
         /// </summary>
         public void TraceCrmError(string logPath) {
             Connection.Trace("LastCrmError", client.LastCrmError, logPath);
+            if (client.LastCrmException == null) { return; }
             var stack = string.IsNullOrEmpty(client.LastCrmException.StackTrace) ? string.Empty : client.LastCrmException.StackTrace.Trim();
             Connection.Trace("LastCrmException", client.LastCrmException.Message + "\r\n" + stack, logPath);
             if (client.LastCrmException.InnerException == null) { return; }

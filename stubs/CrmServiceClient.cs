@@ -10,7 +10,7 @@ using System.Net.Http.Headers;
 using System.Text;
 
 namespace Microsoft.Xrm.Tooling.Connector {
-    public class CrmServiceClient {
+    public class CrmServiceClient : IDisposable {
 
         public bool IsReady { get; private set; }
         public string LastCrmError { get; private set; } = string.Empty;
@@ -20,6 +20,11 @@ namespace Microsoft.Xrm.Tooling.Connector {
             try {
                 var tokens = new DbConnectionStringBuilder { ConnectionString = connectionString };
                 string Token(params string[] names) => names.Where(tokens.ContainsKey).Select(name => tokens[name].ToString()).FirstOrDefault();
+                if (Token("Url") == null) {
+                    // A connection string that names no organisation fails with an error text alone, no exception.
+                    LastCrmError = "The connection string has no Url.";
+                    return;
+                }
                 bool integrated = string.Equals(Token("Integrated Security", "IntegratedSecurity"), "true", StringComparison.OrdinalIgnoreCase);
                 // Integrated security offers only the current user's own credentials, never a name and password.
                 using var http = new HttpClient(new HttpClientHandler { UseDefaultCredentials = integrated });
@@ -38,5 +43,8 @@ namespace Microsoft.Xrm.Tooling.Connector {
                 LastCrmException = ex;
             }
         }
+
+        // Each sign-in releases its own HTTP connection, so a client holds nothing to release.
+        public void Dispose() { }
     }
 }

@@ -27,6 +27,7 @@ namespace ALLADOR.ObdazoIntegration.Libraries.Tests {
         public ConnectionTests() {
             // Each case connects anew rather than getting the client that an earlier case kept.
             typeof(Connection).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Directory.CreateDirectory(GenericCredentials.Folder);
         }
 
         public void Dispose() {
@@ -68,7 +69,6 @@ namespace ALLADOR.ObdazoIntegration.Libraries.Tests {
         public void StoredClientSecretIsUsedBeforeTheFile() {
             string url = StartOrganization();
             File.WriteAllText(ConfigFile, "Url=" + url + ";Username=u;Password=wrong");
-            Directory.CreateDirectory(GenericCredentials.Folder);
             File.WriteAllText(StoredConnection, "Url=" + url + ";AuthType=clientsecret;ClientId=u;ClientSecret=s");
             Assert.True(Connection.GetClient(logPath).IsReady);
             Assert.DoesNotContain("attempt failed", Log);
@@ -81,6 +81,8 @@ namespace ALLADOR.ObdazoIntegration.Libraries.Tests {
             Assert.Contains("401", Assert.Throws<HttpRequestException>(() => Connection.GetClient(logPath)).Message);
             Assert.Contains("First Connection attempt failed.", Log);
             Assert.Contains("Second Connection attempt failed.", Log);
+            File.WriteAllText(ConfigFile, "Username=u;Password=s");
+            Assert.Equal("The connection string has no Url.", Assert.Throws<Exception>(() => Connection.GetClient(logPath)).Message);
         }
 
         [Fact]
@@ -99,7 +101,6 @@ namespace ALLADOR.ObdazoIntegration.Libraries.Tests {
         [Fact]
         public void LoadFromCredentialStoreReturnsTheStoredSecretOrNull() {
             string key = "Connection.Tests." + Guid.NewGuid();
-            Directory.CreateDirectory(GenericCredentials.Folder);
             File.WriteAllText(Path.Combine(GenericCredentials.Folder, key), "s3cret=;");
             try {
                 Assert.Equal("s3cret=;", Connection.LoadFromCredentialStore(key, logPath));
