@@ -41,8 +41,7 @@ namespace ALLADOR.ObdazoIntegration.Libraries {
             if (client != null && client.IsReady) {
                 return client;
             }
-            string connectionString;
-            connectionString = ConnectionString(logPath);
+            string connectionString = ConnectionString(logPath);
 
             client?.Dispose();
             client = new Microsoft.Xrm.Tooling.Connector.CrmServiceClient(connectionString);
