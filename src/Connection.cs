@@ -155,14 +155,12 @@ namespace ALLADOR.ObdazoIntegration.Libraries {
                 return null;
             }
             try {
-                string connStr = null;
                 using (StreamReader conf = new StreamReader(CONFIG_FILE)) {
                     Trace("Reading connection file " + CONFIG_FILE + "...", string.Empty, logPath);
                     // Trimming removes surrounding whitespace such as a trailing newline, so only
                     // the connection string remains.
-                    connStr = conf.ReadToEnd()?.Trim();
+                    return conf.ReadToEnd().Trim();
                 }
-                return connStr;
             } catch (Exception) {
                 Trace("Error accessing file", "File '" + CONFIG_FILE + "' cannot be read. Maybe acces rights to this file are missing", logPath);
                 return null;
