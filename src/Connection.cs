@@ -207,13 +207,13 @@ namespace ALLADOR.ObdazoIntegration.Libraries {
         /// inner exception.
         /// </summary>
         public void TraceCrmError(string logPath) {
-            Connection.Trace("LastCrmError", client.LastCrmError, logPath);
+            Trace("LastCrmError", client.LastCrmError, logPath);
             if (client.LastCrmException == null) { return; }
             var stack = string.IsNullOrEmpty(client.LastCrmException.StackTrace) ? string.Empty : client.LastCrmException.StackTrace.Trim();
-            Connection.Trace("LastCrmException", client.LastCrmException.Message + "\r\n" + stack, logPath);
+            Trace("LastCrmException", client.LastCrmException.Message + "\r\n" + stack, logPath);
             if (client.LastCrmException.InnerException == null) { return; }
             stack = string.IsNullOrEmpty(client.LastCrmException.InnerException.StackTrace) ? string.Empty : client.LastCrmException.InnerException.StackTrace.Trim();
-            Connection.Trace("LastInnerCrmException", client.LastCrmException.InnerException.Message + "\r\n" + stack, logPath);
+            Trace("LastInnerCrmException", client.LastCrmException.InnerException.Message + "\r\n" + stack, logPath);
         }
     }
 }
